@@ -18,7 +18,6 @@ using EvraTor.Diagnostics;
 using EvraTor.Formatting;
 using EvraTor.IntelliSense;
 using EvraTor.Settings;
-using EvraTor.Settings.UI;
 using EvraTor.Snippets;
 
 namespace EvraTor.Qualify

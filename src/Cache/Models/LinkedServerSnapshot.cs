@@ -74,7 +74,7 @@ namespace EvraTor.Cache.Models
 
         /// <summary>
         /// Load state of this database's objects; the counts below are only meaningful once it is
-        /// Loaded.
+        /// Ready.
         /// </summary>
         public LinkedLoadState ObjectsState { get; set; }
         public string ObjectsError { get; set; }
@@ -86,7 +86,4 @@ namespace EvraTor.Cache.Models
         /// </summary>
         public int TablesWithColumns { get; set; }
     }
-
-    /// <summary>Load state of one part of a linked server's catalog.</summary>
-    internal enum LinkedLoadState { NotStarted, Loading, Loaded, Failed }
 }

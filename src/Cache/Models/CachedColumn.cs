@@ -1,0 +1,14 @@
+namespace EvraTor.Cache.Models
+{
+    /// <summary>One column of a table, view or table-valued function, as the caches hold it.</summary>
+    internal sealed class CachedColumn
+    {
+        public string SchemaName { get; set; }
+        public string TableName { get; set; }
+        public string ColumnName { get; set; }
+        /// <summary>1-based position in the table, so a list can be shown in table order.</summary>
+        public int Ordinal { get; set; }
+        public string DataType { get; set; }
+        public bool IsNullable { get; set; }
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Threading;
+using EvraTor.Align;
+using Microsoft.VisualStudio.Shell;
+using Task = System.Threading.Tasks.Task;
+
+namespace EvraTor
+{
+    /// <summary>
+    /// The package SSMS loads: it registers every command of the command table (EvraTor.vsct) and
+    /// the tool windows. The editor's Tab handler is a MEF export and loads without it.
+    /// </summary>
+    [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
+    [InstalledProductRegistration("EvraTor", "T-SQL editor, results-grid and object commands for SSMS", "1.0")]
+    [ProvideMenuResource("Menus.ctmenu", 1)]
+    [Guid(PackageGuidString)]
+    public sealed class EvraTorPackage : AsyncPackage
+    {
+        public const string PackageGuidString = "f891e244-a63f-4d21-b626-a459393762f5";
+
+        protected override async Task InitializeAsync(CancellationToken cancellationToken, IProgress<ServiceProgressData> progress)
+        {
+            await JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
+            await AlignOnCommand.InitializeAsync(this);
+        }
+    }
+}
