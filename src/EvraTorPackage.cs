@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using EvraTor.Align;
+using EvraTor.Execution;
 using Microsoft.VisualStudio.Shell;
 using Task = System.Threading.Tasks.Task;
 
@@ -23,6 +24,9 @@ namespace EvraTor
         {
             await JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
             await AlignOnCommand.InitializeAsync(this);
+            await FormatSelectionCommand.InitializeAsync(this);
+            await FormatWithCommand.InitializeAsync(this);
+            await ExecuteCurrentStatementCommand.InitializeAsync(this);
         }
     }
 }

@@ -100,7 +100,7 @@ namespace EvraTor
                 dte.UndoContext.Open(title + " (EvraTor)", false);
                 try
                 {
-                    edit.ReplaceText(endEdit, result.Replacement, (int)vsEPReplaceTextOptions.vsEPReplaceTextNormal);
+                    edit.ReplaceText(endEdit, result.Replacement, 0);
                     dte.UndoContext.Close();
                 }
                 catch
@@ -128,7 +128,7 @@ namespace EvraTor
         }
 
         /// <summary>Character offset of the start of every line (0-based); index i = line i+1.</summary>
-        private static List<int> LineStarts(string text)
+        internal static List<int> LineStarts(string text)
         {
             // Line 1 always starts at offset 0, so the list is never empty, even for empty text.
             var starts = new List<int> { 0 };
@@ -141,7 +141,7 @@ namespace EvraTor
             return starts;
         }
 
-        private static int ToOffset(List<int> lineStarts, string text, int line, int lineCharOffset)
+        internal static int ToOffset(List<int> lineStarts, string text, int line, int lineCharOffset)
         {
             // Out-of-range lines are clamped to the first or last line, and the result is capped
             // at the text length, so the formatter never gets an offset past the end.
@@ -151,7 +151,7 @@ namespace EvraTor
         }
 
         /// <summary>1-based line / column for a character offset.</summary>
-        private static (int Line, int Column) ToLineCol(List<int> lineStarts, int offset)
+        internal static (int Line, int Column) ToLineCol(List<int> lineStarts, int offset)
         {
             // BinarySearch returns the complement of the next larger entry when the offset falls
             // mid-line, so ~index - 1 is the line containing it. Example: starts {0, 5, 12},

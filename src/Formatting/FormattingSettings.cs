@@ -21,7 +21,7 @@ namespace EvraTor.Formatting
         /// <summary>No rule is ticked, so there is nothing to reformat.</summary>
         public bool IsEmpty =>
             !FullFormat && KeywordCase == CasingOption.Unchanged && FunctionCase == CasingOption.Unchanged
-            && Indentation == IndentConversion.None && !RemoveBrackets && !ShortJoinKeywords
+            && Indentation == IndentConversion.Unchanged && !RemoveBrackets && !ShortJoinKeywords
             && !AddSemicolons && !TrimTrailingWhitespace;
 
         public FormatPreset Clone() => (FormatPreset)MemberwiseClone();
@@ -113,7 +113,7 @@ namespace EvraTor.Formatting
                     new FormatterOptions { BuiltInFunctionCase = p.FunctionCase });
 
             if (p.AddSemicolons) text = AddSemicolons(text, notes);
-            if (p.Indentation != IndentConversion.None || p.TrimTrailingWhitespace)
+            if (p.Indentation != IndentConversion.Unchanged || p.TrimTrailingWhitespace)
                 text = ApplyWhitespaceRules(text, p, Math.Max(1, options?.IndentSize ?? 4));
             return text;
         }
@@ -156,6 +156,7 @@ namespace EvraTor.Formatting
                     // and the whitespace after it are dropped while the whitespace before OUTER
                     // stays. For example, "LEFT OUTER JOIN" becomes "LEFT JOIN".
                     i = skipTo - 1; // drop the OUTER and the whitespace after it
+                    continue;
                 }
                 else if (p.RemoveBrackets && t.TokenType == Microsoft.SqlServer.TransactSql.ScriptDom
                                                 .TSqlTokenType.QuotedIdentifier
@@ -288,7 +289,7 @@ namespace EvraTor.Formatting
                     : (nl > start && text[nl - 1] == '\r' ? nl - 1 : nl);
                 string line = text.Substring(start, endOfLine - start);
 
-                if (p.Indentation != IndentConversion.None && !Inside(start))
+                if (p.Indentation != IndentConversion.Unchanged && !Inside(start))
                     line = ConvertIndent(line, p.Indentation, indentSize);
                 if (p.TrimTrailingWhitespace && !Inside(endOfLine))
                     line = line.TrimEnd(' ', '\t');

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using EvraTor.Definition;
 using EvraTor.Diagnostics;
+using EvraTor.Formatting;
 using Newtonsoft.Json;
 
 namespace EvraTor.Settings
@@ -20,7 +22,7 @@ namespace EvraTor.Settings
         private static readonly JsonSerializerSettings Json = new JsonSerializerSettings
         {
             ObjectCreationHandling = ObjectCreationHandling.Replace,
-            Formatting = Formatting.Indented
+            Formatting = Newtonsoft.Json.Formatting.Indented
         };
 
         private static EvraTorSettings _current;
@@ -30,6 +32,9 @@ namespace EvraTor.Settings
 
         public static event EventHandler Changed;
 
+        public FormatterOptions FormatterOptions { get; set; } = new FormatterOptions();
+        /// <summary>The presets saved from Format With...; empty until one is saved.</summary>
+        public List<FormatPreset> FormatPresets { get; set; } = new List<FormatPreset>();
         public bool TabExpandsSelectStar { get; set; } = true;
         public bool ShiftTabPicksStarColumns { get; set; } = true;
         /// <summary>The column picker lists columns in table order rather than by name.</summary>
@@ -45,6 +50,10 @@ namespace EvraTor.Settings
         /// <summary>0 waits with no limit, as in SqlClient.</summary>
         public int ScriptCastCommandTimeoutSeconds { get; set; }
         public int ScriptCastMaxRowsPerResultSet { get; set; } = 100000;
+
+        /// <summary>The saved presets, else the two starting points; the list is the caller's to change.</summary>
+        public List<FormatPreset> GetFormatPresets() =>
+            FormatPresets != null && FormatPresets.Count > 0 ? FormatPresets : FormatPreset.Defaults();
 
         /// <summary>Any read or parse failure, or a file holding null, falls back to defaults.</summary>
         public static EvraTorSettings Load()
