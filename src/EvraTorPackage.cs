@@ -2,7 +2,9 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using EvraTor.Align;
+using EvraTor.Definition;
 using EvraTor.Execution;
+using EvraTor.ObjectExplorer;
 using Microsoft.VisualStudio.Shell;
 using Task = System.Threading.Tasks.Task;
 
@@ -27,6 +29,8 @@ namespace EvraTor
             await FormatSelectionCommand.InitializeAsync(this);
             await FormatWithCommand.InitializeAsync(this);
             await ExecuteCurrentStatementCommand.InitializeAsync(this);
+            await OpenDefinitionCommand.InitializeAsync(this);
+            await LocateInObjectExplorerCommand.InitializeAsync(this);
         }
     }
 }

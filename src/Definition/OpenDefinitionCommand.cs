@@ -139,7 +139,7 @@ namespace EvraTor.Definition
             ThreadHelper.ThrowIfNotOnUIThread(nameof(Open));
             // When the window cannot be confirmed as connected, only a status bar hint is shown,
             // not a message box.
-            if (!QueryWindowOpener.Open(text, uiConnectionInfo, title: "Definition"))
+            if (!QueryWindowOpener.Open(text, uiConnectionInfo, fileNamePrefix: "Definition"))
                 SetStatusBar("Open Definition: the new window may not be connected to " + server
                              + " - check its connection before running it.");
         }
