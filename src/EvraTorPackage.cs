@@ -5,6 +5,7 @@ using EvraTor.Align;
 using EvraTor.Definition;
 using EvraTor.Execution;
 using EvraTor.ObjectExplorer;
+using EvraTor.Qualify;
 using Microsoft.VisualStudio.Shell;
 using Task = System.Threading.Tasks.Task;
 
@@ -31,6 +32,7 @@ namespace EvraTor
             await ExecuteCurrentStatementCommand.InitializeAsync(this);
             await OpenDefinitionCommand.InitializeAsync(this);
             await LocateInObjectExplorerCommand.InitializeAsync(this);
+            await QualifyColumnsCommand.InitializeAsync(this);
         }
     }
 }

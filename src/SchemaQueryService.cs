@@ -119,13 +119,7 @@ ORDER BY c.column_id;";
             if (!reader.IsDBNull(8))
                 return sb.Append(" AS ").Append(reader.GetString(8)).ToString();
 
-            string type = reader.GetString(1);
-            int length = reader.GetInt16(2);
-            // sys.columns counts bytes: a Unicode character takes two, and -1 stands for max.
-            if (length > 0 && type.StartsWith("n", StringComparison.OrdinalIgnoreCase) && type.EndsWith("char", StringComparison.OrdinalIgnoreCase))
-                length /= 2;
-            sb.Append(' ').Append(LinkedServerSql.FormatType(type,
-                type == "decimal" || type == "numeric" ? reader.GetByte(3) : length, reader.GetByte(4)));
+            sb.Append(' ').Append(SchemaCache.TypeText(reader.GetString(1), reader.GetInt16(2), reader.GetByte(3), reader.GetByte(4)));
             if (!reader.IsDBNull(6))
                 sb.Append(" IDENTITY(").Append(reader.GetValue(6)).Append(", ").Append(reader.GetValue(7)).Append(')');
             sb.Append(reader.GetBoolean(5) ? " NULL" : " NOT NULL");

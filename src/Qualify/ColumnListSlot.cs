@@ -5,6 +5,9 @@ using Microsoft.SqlServer.TransactSql.ScriptDom;
 
 namespace EvraTor.Qualify
 {
+    /// <summary>What a column list takes: the queried tables' columns, or an INSERT target's own.</summary>
+    internal enum ColumnListKind { QueryList, InsertColumns }
+
     /// <summary>
     /// Where the caret stands inside a written-out column list: GROUP BY / ORDER BY / PARTITION BY,
     /// CUBE / ROLLUP (queried columns) or INSERT INTO t (columns) (the target's own columns).

@@ -44,9 +44,9 @@ namespace EvraTor.Qualify
             var cache = SchemaCache.Instance;
             var connKey = cache.GetConnectionKey(connectionString);
             var state = cache.GetState(connKey, database);
-            // All three states return null. Uninitialized and Error start a load, while Loading
+            // All three states return null. NotLoaded and Error start a load, while Loading
             // leaves the running load alone.
-            if (state == CacheState.Uninitialized || state == CacheState.Loading || state == CacheState.Error)
+            if (state == CacheState.NotLoaded || state == CacheState.Loading || state == CacheState.Error)
             {
                 if (state != CacheState.Loading)
                     cache.LoadDatabaseAsync(connectionString, database);
@@ -82,7 +82,7 @@ namespace EvraTor.Qualify
             // Another database whose cache was never loaded starts loading and gives null for this
             // call. Any other state, Loading included, goes on to the lookup.
             if (!string.Equals(database, _database, System.StringComparison.OrdinalIgnoreCase)
-                && _cache.GetState(_connKey, database) == CacheState.Uninitialized)
+                && _cache.GetState(_connKey, database) == CacheState.NotLoaded)
             {
                 _cache.LoadDatabaseAsync(_connectionString, database);
                 return null;

@@ -46,7 +46,7 @@ namespace EvraTor.Qualify
                 };
             }
 
-            _view = new ListCollectionView(_model.Items);
+            _view = new ListCollectionView(_model.Items.ToList());
             _view.GroupDescriptions.Add(new PropertyGroupDescription("Group"));
             // Reads the field each time it runs, so it always tests against the latest set.
             _view.Filter = o => _visible.Contains((ColumnPickerItem)o);

@@ -90,7 +90,7 @@ namespace EvraTor.Qualify
         {
             ThreadHelper.ThrowIfNotOnUIThread();
             // When no next target was obtained, the command is reported as not supported.
-            return _next?.QueryStatus(ref pguidCmdGroup, cCmds, prgCmds, pCmdText) ?? VSConstants.OLECMDERR_E_NOTSUPPORTED;
+            return _next?.QueryStatus(ref pguidCmdGroup, cCmds, prgCmds, pCmdText) ?? (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
         }
 
         public int Exec(ref Guid pguidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
@@ -118,7 +118,7 @@ namespace EvraTor.Qualify
                 }
             }
 
-            return _next?.Exec(ref pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut) ?? VSConstants.OLECMDERR_E_NOTSUPPORTED;
+            return _next?.Exec(ref pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut) ?? (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
         }
 
         /// <summary>
@@ -229,7 +229,7 @@ namespace EvraTor.Qualify
             StarExpansionResult? result = null;
             // Insert-list edits carry absolute caret offsets, so the base stays 0 on that path.
             int documentStart = 0;
-            if (slot != null && slot.Kind == ColumnListSlot.SlotKind.InsertColumnList)
+            if (slot != null && slot.Kind == ColumnListKind.InsertColumns)
             {
                 result = PickInsertColumns(
                     slot,
@@ -455,7 +455,7 @@ namespace EvraTor.Qualify
 
             return new StarListLayout
             {
-                Stacked = options.SelectColumnLayout != SelectColumnLayoutOption.SingleLine,
+                Stacked = options.SelectColumnLayout != SelectColumnLayoutOption.SameLine,
                 LeadingCommas = options.CommaPosition == CommaPositionOption.LeadingComma,
                 LeadingCommaKeepIndent = options.LeadingCommaKeepIndent,
                 Indent = indent,

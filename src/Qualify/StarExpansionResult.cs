@@ -19,7 +19,7 @@ namespace EvraTor.Qualify
         /// This is a list rather than one span, since an expansion may change the text in more than
         /// one place.
         /// </summary>
-        public IReadOnlyList<(int Start, int End, string Sql)> Edits { get; set; }
+        public IReadOnlyList<(int Start, int Length, string NewText)> Edits { get; set; }
         public int ExpansionEnd { get; set; }              // where the caret belongs within Sql
 
         // Report.

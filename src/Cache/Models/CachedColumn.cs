@@ -10,5 +10,10 @@ namespace EvraTor.Cache.Models
         public int Ordinal { get; set; }
         public string DataType { get; set; }
         public bool IsNullable { get; set; }
+        /// <summary>The flags below mark columns an INSERT or UPDATE cannot set.</summary>
+        public bool IsIdentity { get; set; }
+        public bool IsComputed { get; set; }
+        /// <summary>A temporal table's period column (GENERATED ALWAYS AS ROW START / END).</summary>
+        public bool IsGeneratedAlways { get; set; }
     }
 }
