@@ -6,6 +6,7 @@ using EvraTor.Definition;
 using EvraTor.Execution;
 using EvraTor.ObjectExplorer;
 using EvraTor.Qualify;
+using EvraTor.ScriptCast;
 using Microsoft.VisualStudio.Shell;
 using Task = System.Threading.Tasks.Task;
 
@@ -18,6 +19,7 @@ namespace EvraTor
     [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
     [InstalledProductRegistration("EvraTor", "T-SQL editor, results-grid and object commands for SSMS", "1.0")]
     [ProvideMenuResource("Menus.ctmenu", 1)]
+    [ProvideToolWindow(typeof(ScriptCastToolWindow))]
     [Guid(PackageGuidString)]
     public sealed class EvraTorPackage : AsyncPackage
     {
@@ -33,6 +35,7 @@ namespace EvraTor
             await OpenDefinitionCommand.InitializeAsync(this);
             await LocateInObjectExplorerCommand.InitializeAsync(this);
             await QualifyColumnsCommand.InitializeAsync(this);
+            await ScriptCastCommand.InitializeAsync(this);
         }
     }
 }

@@ -164,7 +164,7 @@ namespace EvraTor.ScriptCast
                 ["server"] = s.Server,
                 ["databases"] = new JArray(((IEnumerable<string>)s.Databases).Cast<object>().ToArray())
             }))
-        }.ToString(Formatting.Indented);
+        }.ToString(Newtonsoft.Json.Formatting.Indented);
 
         /// <summary>
         /// Keys match case-insensitively. Of two keys that differ only in case, the first wins.
