@@ -6,6 +6,8 @@ using EvraTor.Definition;
 using EvraTor.Execution;
 using EvraTor.ObjectExplorer;
 using EvraTor.Qualify;
+using EvraTor.ResultsGrid;
+using EvraTor.ResultsGrid.Columns;
 using EvraTor.ScriptCast;
 using Microsoft.VisualStudio.Shell;
 using Task = System.Threading.Tasks.Task;
@@ -36,6 +38,9 @@ namespace EvraTor
             await LocateInObjectExplorerCommand.InitializeAsync(this);
             await QualifyColumnsCommand.InitializeAsync(this);
             await ScriptCastCommand.InitializeAsync(this);
+            await ExportToExcelCommand.InitializeAsync(this);
+            await CopyAsInFilterCommand.InitializeAsync(this);
+            await GoToColumnCommand.InitializeAsync(this);
         }
     }
 }

@@ -11,6 +11,7 @@ using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using EvraTor.Diagnostics;
 using EvraTor.ResultsGrid.Aggregates;
+using EvraTor.ResultsGrid.Data;
 using EvraTor.ResultsGrid.Find;
 using Task = System.Threading.Tasks.Task;
 
@@ -75,7 +76,7 @@ namespace EvraTor.ResultsGrid
             }
         }
 
-        private enum SelectionShape { Empty, OneColumn, ManyColumns }
+        internal enum SelectionShape { Empty, OneColumn, ManyColumns }
 
         /// <summary>
         /// The one place the query status and the command agree on what a grid's selection is.
@@ -83,7 +84,7 @@ namespace EvraTor.ResultsGrid
         /// </summary>
         /// <param name="collectRows">Also list the covered storage rows. Skipped for the
         /// query-status test, which only needs the shape.</param>
-        private static SelectionShape ReadSelection(GridControl grid, bool collectRows,
+        internal static SelectionShape ReadSelection(GridControl grid, bool collectRows,
                                                     out int storageColumn, out List<long> rows)
         {
             storageColumn = -1;
@@ -127,7 +128,7 @@ namespace EvraTor.ResultsGrid
                 return SelectionShape.ManyColumns;
             }
 
-            // The UI column index is used directly as the storage column.
+            // The ranges are in storage columns, so the one column left is the storage column.
             storageColumn = uiColumns.First();
 
             if (collectRows)
@@ -236,7 +237,7 @@ namespace EvraTor.ResultsGrid
         /// Reads each selected row's cell in <paramref name="storageColumn"/> as a display string,
         /// plus the SQL type name when the storage can name one.
         /// </summary>
-        private static void ReadCells(IGridStorage storage, int storageColumn, List<long> rows,
+        internal static void ReadCells(IGridStorage storage, int storageColumn, List<long> rows,
                                       out List<string> values, out string sqlType)
         {
             var storageType = storage.GetType();

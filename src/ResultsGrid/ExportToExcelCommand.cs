@@ -109,7 +109,7 @@ namespace EvraTor.ResultsGrid
 
 				// The dialog has already returned on the UI thread. The write runs as a joinable
 				// task, and its faults are reported through FileAndForget rather than thrown here.
-				_ = _package.JoinableTaskFactory.RunAsync( () => WriteAsync( path, data ) )
+				_package.JoinableTaskFactory.RunAsync( () => WriteAsync( path, data ) )
 					.FileAndForget( "EvraTor/ExportToExcel" );
 			}
 			catch( Exception ex )
@@ -200,7 +200,7 @@ namespace EvraTor.ResultsGrid
 		/// <paramref name="refusal"/>, when nothing usable is selected or the
 		/// selection is too large for one sheet.
 		/// </summary>
-		private static bool TryReadSelection( GridControl grid, out ResultGridData data, out string refusal )
+		internal static bool TryReadSelection( GridControl grid, out ResultGridData data, out string refusal )
 		{
 			data = null;
 			refusal = null;
@@ -323,7 +323,7 @@ namespace EvraTor.ResultsGrid
 				{
 					try
 					{
-						grid.GetHeaderInfo( storageColumn, out string header, out _ );
+						grid.GetHeaderInfo( storageColumn, out string header, out System.Drawing.Bitmap _ );
 						data.ColumnNames[ k ] = header;
 					}
 					catch { /* a blank header is a truer answer than a wrong one */ }

@@ -81,7 +81,7 @@ namespace EvraTor.ResultsGrid.Columns
         }
 
         /// <summary>Every column of every result grid, in grid (query) order.</summary>
-        private static List<GridColumnEntry> ReadColumns(List<GridControl> grids, GridControl focused)
+        internal static List<GridColumnEntry> ReadColumns(List<GridControl> grids, GridControl focused)
         {
             var entries = new List<GridColumnEntry>();
             // Re-read in document order so "Result N" reflects the query's result-set number, not
@@ -130,7 +130,7 @@ namespace EvraTor.ResultsGrid.Columns
                     string name = names != null && i < names.Count ? names[i] : null;
                     if (string.IsNullOrEmpty(name))
                     {
-                        try { grid.GetHeaderInfo(storageIndex, out name, out _); } catch { }
+                        try { grid.GetHeaderInfo(storageIndex, out name, out Bitmap _); } catch { }
                     }
 
                     string type2 = null;
