@@ -1026,8 +1026,8 @@ namespace EvraTor.SchemaCompare.Engine {
         }
 
         /// <summary>
-        /// A batch's body as it would be typed: "CREATE PROCEDURE" to "CREATE OR
-        /// ALTER", so the (new) definition can be run over an existing object.
+        /// A batch's body as it would be typed: "CREATE PROCEDURE" or "ALTER PROCEDURE" to
+        /// "CREATE OR ALTER", so the (new) definition can be run over an existing object.
         /// Leading comments and whitespace are left as they were. A body that
         /// already says "CREATE OR ALTER" is returned as it is.
         /// </summary>
@@ -1047,10 +1047,10 @@ namespace EvraTor.SchemaCompare.Engine {
             TSqlParserToken create = tokens[first];
             // Only the first token that isn't whitespace or a comment is replaced. Text before it
             // is copied unchanged, so leading comments keep their place.
-            if (create.TokenType == TSqlTokenType.Create)
+            // CREATE and ALTER both become CREATE OR ALTER; CREATE OR ALTER is left as it is.
+            if ((create.TokenType == TSqlTokenType.Create && (second < 0 || tokens[second].TokenType != TSqlTokenType.Or))
+                || create.TokenType == TSqlTokenType.Alter)
                 return text.Substring(0, create.Offset) + "CREATE OR ALTER" + text.Substring(create.Offset + create.Text.Length);
-            if (create.TokenType == TSqlTokenType.Alter && (second < 0 || tokens[second].TokenType != TSqlTokenType.Or))
-                return text.Substring(0, create.Offset + create.Text.Length) + " OR ALTER" + text.Substring(create.Offset + create.Text.Length);
             return text;
         }
     }

@@ -248,10 +248,11 @@ namespace EvraTor.SchemaCompare.Engine
                     StringBuilder text = new StringBuilder();
                     // Text runs from the end of the previous statement through this one. Comments
                     // and blank lines before a statement therefore travel with it. The EndOfFile
-                    // token has no text to append.
+                    // token has no text to append, and a GO between the batches belongs to
+                    // neither statement.
                     for (int i = cursor; i <= statement.LastTokenIndex && i < tokens.Count; i++)
                     {
-                        if (tokens[i].TokenType == TSqlTokenType.EndOfFile) continue;
+                        if (tokens[i].TokenType == TSqlTokenType.EndOfFile || tokens[i].TokenType == TSqlTokenType.Go) continue;
                         text.Append(tokens[i].Text);
                     }
                     cursor = statement.LastTokenIndex + 1;

@@ -1,0 +1,101 @@
+using System.Collections.Generic;
+using System.Linq;
+using EvraTor.SchemaCompare;
+using EvraTor.SchemaCompare.Engine;
+using Xunit;
+
+namespace EvraTor.Tests
+{
+    public class SchemaCompareTests
+    {
+        private static SchemaSet Set(string script) =>
+            ObjectExtractor.FromScripts(new[] { new KeyValuePair<string, string>("a.sql", script) });
+
+        private static readonly SchemaSet Left = Set(
+            "CREATE TABLE dbo.Orders (Id int NOT NULL, Note nvarchar(50) NULL, CONSTRAINT PK_Orders PRIMARY KEY (Id))\nGO\n" +
+            "CREATE PROCEDURE dbo.GetOrders AS SELECT Id FROM dbo.Orders\nGO\n" +
+            "CREATE VIEW dbo.Recent AS SELECT Id FROM dbo.Orders");
+
+        private static readonly SchemaSet Right = Set(
+            "CREATE TABLE dbo.Orders (Id int NOT NULL, Note nvarchar(20) NULL, CONSTRAINT PK_Orders PRIMARY KEY (Id))\nGO\n" +
+            "create view dbo.Recent\nas\n    select Id   from dbo.Orders\nGO\n" +
+            "CREATE PROCEDURE dbo.Gone AS SELECT 1");
+
+        private static CompareItem Item(List<CompareItem> items, string name) => items.Single(i => i.Name == name);
+
+        [Fact]
+        public void SchemaCompare_finds_the_differences_and_scripts_the_changes()
+        {
+            var options = new CompareOptions { IgnoreCase = true };
+            var items = SchemaComparer.Compare(Left, Right, options);
+
+            var script = ChangeScripter.Generate(items, Left, Right, options,
+                new ScriptOptions { LeftToRight = true, IncludeDrops = true, UseTransaction = false, LeftName = "dev", RightName = "prod" });
+
+            Assert.Equal(CompareStatus.Different, Item(items, "Orders").Status);
+            Assert.Equal(CompareStatus.LeftOnly, Item(items, "GetOrders").Status);
+            Assert.Equal(CompareStatus.RightOnly, Item(items, "Gone").Status);
+            Assert.Equal(CompareStatus.Identical, Item(items, "Recent").Status);
+            Assert.Contains("ALTER TABLE [dbo].[Orders] ALTER COLUMN Note NVARCHAR (50) NULL", script.Text);
+            Assert.Contains("CREATE OR ALTER PROCEDURE dbo.GetOrders AS SELECT Id FROM dbo.Orders", script.Text);
+            Assert.Contains("DROP PROCEDURE IF EXISTS [dbo].[Gone]", script.Text);
+            Assert.Equal((1, 1, 1), (script.Created, script.Altered, script.Dropped));
+        }
+
+        [Fact]
+        public void IgnoreCase_decides_whether_a_recased_view_differs()
+        {
+            var strict = SchemaComparer.Compare(Left, Right, new CompareOptions { IgnoreCase = false });
+
+            Assert.Equal(CompareStatus.Different, Item(strict, "Recent").Status);
+        }
+
+        [Fact]
+        public void Excluded_objects_and_schemas_are_left_out_of_the_compare()
+        {
+            var items = SchemaComparer.Compare(Left, Right, new CompareOptions { ExcludeObjects = "Table:dbo.Orders\nProcedure:DBO.GONE" });
+            var bySchema = SchemaComparer.Compare(Left, Right, new CompareOptions { ExcludeSchemas = "dbo" });
+
+            Assert.DoesNotContain(items, i => i.Name == "Orders" || i.Name == "Gone");
+            Assert.Contains(items, i => i.Name == "GetOrders");
+            Assert.Empty(bySchema);
+        }
+
+        [Fact]
+        public void A_batch_that_does_not_parse_is_compared_as_text()
+        {
+            var left = Set("CREATE PROCEDURE dbo.P AS SELEC 1");
+            var right = Set("CREATE PROCEDURE dbo.P AS   SELEC 1");
+
+            var item = SchemaComparer.Compare(left, right, new CompareOptions()).Single();
+
+            Assert.Equal(SchemaObjectType.Procedure, item.Type);
+            Assert.Equal(CompareStatus.Identical, item.Status);
+            Assert.Contains(left.Warnings, w => w.Contains("compared as text"));
+        }
+
+        [Fact]
+        public void A_module_after_GO_is_read_without_the_separator_and_scripted_as_create_or_alter()
+        {
+            var set = Set("SELECT 1\nGO\nCREATE PROCEDURE dbo.P AS SELECT 2");
+
+            Assert.StartsWith("CREATE PROCEDURE", set.Objects.Values.Single(o => o.Name == "P").Statements.Single().Text);
+            Assert.Equal("CREATE OR ALTER VIEW v AS SELECT 1", ChangeScripter.CreateOrAlter("CREATE OR ALTER VIEW v AS SELECT 1"));
+            Assert.Equal("-- x\nCREATE OR ALTER PROCEDURE p AS SELECT 1", ChangeScripter.CreateOrAlter("-- x\nALTER PROCEDURE p AS SELECT 1"));
+        }
+
+        [Fact]
+        public void Redundant_parentheses_system_names_and_filegroups_are_evened_out()
+        {
+            var left = Set("CREATE TABLE t (a int CONSTRAINT DF__t__a__3B75D760 DEFAULT ((0))) ON [PRIMARY]");
+            var right = Set("CREATE TABLE t (a int DEFAULT 0)");
+
+            var options = new CompareOptions();
+            var item = SchemaComparer.Compare(left, right, options).Single();
+            var strict = SchemaComparer.Compare(left, right, new CompareOptions { IgnoreRedundantParentheses = false }).Single();
+
+            Assert.Equal(CompareStatus.Identical, item.Status);
+            Assert.Equal(CompareStatus.Different, strict.Status);
+        }
+    }
+}
