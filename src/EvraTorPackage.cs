@@ -8,6 +8,7 @@ using EvraTor.ObjectExplorer;
 using EvraTor.Qualify;
 using EvraTor.ResultsGrid;
 using EvraTor.ResultsGrid.Columns;
+using EvraTor.SchemaCompare.UI;
 using EvraTor.ScriptCast;
 using Microsoft.VisualStudio.Shell;
 using Task = System.Threading.Tasks.Task;
@@ -22,6 +23,7 @@ namespace EvraTor
     [InstalledProductRegistration("EvraTor", "T-SQL editor, results-grid and object commands for SSMS", "1.0")]
     [ProvideMenuResource("Menus.ctmenu", 1)]
     [ProvideToolWindow(typeof(ScriptCastToolWindow))]
+    [ProvideToolWindow(typeof(SchemaCompareToolWindow))]
     [Guid(PackageGuidString)]
     public sealed class EvraTorPackage : AsyncPackage
     {
@@ -30,6 +32,8 @@ namespace EvraTor
         protected override async Task InitializeAsync(CancellationToken cancellationToken, IProgress<ServiceProgressData> progress)
         {
             await JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
+            // The compare view reads its host when it is made, so the host comes first.
+            CompareHost.Current = new SsmsCompareHost();
             await AlignOnCommand.InitializeAsync(this);
             await FormatSelectionCommand.InitializeAsync(this);
             await FormatWithCommand.InitializeAsync(this);
@@ -41,6 +45,7 @@ namespace EvraTor
             await ExportToExcelCommand.InitializeAsync(this);
             await CopyAsInFilterCommand.InitializeAsync(this);
             await GoToColumnCommand.InitializeAsync(this);
+            await SchemaCompareCommand.InitializeAsync(this);
         }
     }
 }

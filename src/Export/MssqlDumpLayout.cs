@@ -55,7 +55,7 @@ namespace EvraTor.Export
             var part = (string.IsNullOrEmpty(schema) ? (objectName ?? "") : schema + "." + objectName);
             // Characters that Windows forbids in file names become underscores; the type name is
             // appended unchanged.
-            string fileName = Regex.Replace(part, @"[<>:""/\\|?*\x00-\x1F]", "_") + "." + smoTypeName;
+            string fileName = ExportFileNaming.SanitizeFileName(part) + "." + smoTypeName;
             var candidate = fileName;
             int n = 2;
             // The suffix goes before ".sql". If "dbo.T.Table" is already in used, this gives

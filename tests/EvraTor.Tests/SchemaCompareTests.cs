@@ -99,3 +99,56 @@ namespace EvraTor.Tests
         }
     }
 }
+
+namespace EvraTor.Tests
+{
+    using EvraTor.Export;
+    using EvraTor.SchemaCompare.UI;
+
+    public class SchemaCompareWindowTests
+    {
+        [Fact]
+        public void A_database_side_round_trips_through_its_mssql_form()
+        {
+            string text = DatabaseSide.Format(" host\\sql ", "Sales/2024 ");
+
+            Assert.True(DatabaseSide.TryParse(text, out string server, out string database));
+            Assert.Equal(("host\\sql", "Sales/2024"), (server, database));
+            Assert.False(DatabaseSide.TryParse("mssql://host/", out _, out _));
+            Assert.False(DatabaseSide.TryParse("C:\\scripts", out _, out _));
+        }
+
+        [Fact]
+        public void History_keeps_the_newest_first_without_repeats_and_only_twelve()
+        {
+            var history = Enumerable.Range(1, 12).Select(i => "p" + i).ToList();
+
+            CompareSettings.Remember(history, "P5");
+            CompareSettings.Remember(history, "new");
+
+            Assert.Equal(new[] { "new", "P5", "p1", "p2" }, history.Take(4));
+            Assert.Equal(12, history.Count);
+            Assert.DoesNotContain("p12", history);
+        }
+
+        [Fact]
+        public void Scripted_database_files_get_names_windows_accepts()
+        {
+            Assert.Equal("host_sql_a_b_.Table", ExportFileNaming.SanitizeFileName("host\\sql:a*b?.Table"));
+            Assert.Equal("dbo.T_x.Table.sql", MssqlDumpLayout.FileName(new HashSet<string>(), "dbo", "T/x", "Table"));
+        }
+
+        [Fact]
+        public void The_diff_pairs_changed_lines_and_groups_them_into_hunks()
+        {
+            var rows = LineDiff.Compare("a\nb\nc\nd\ne", "a\nB2\nC2\nd\ne\nf", ignoreCase: false, ignoreWhitespace: true);
+            var hunks = LineDiff.Hunks(rows);
+
+            Assert.Equal(new[] { DiffKind.Same, DiffKind.Changed, DiffKind.Changed, DiffKind.Same, DiffKind.Same, DiffKind.RightOnly },
+                rows.Select(r => r.Kind).ToArray());
+            Assert.Equal(new[] { (1, 2), (5, 5) }, hunks);
+            Assert.Equal(("b", "B2", 2, 2), (rows[1].Left, rows[1].Right, rows[1].LeftNumber, rows[1].RightNumber));
+            Assert.Empty(LineDiff.Hunks(LineDiff.Compare("x  y", "x y", false, true)));
+        }
+    }
+}

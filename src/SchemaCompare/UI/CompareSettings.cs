@@ -25,7 +25,7 @@ namespace EvraTor.SchemaCompare.UI
         private static readonly JsonSerializerSettings Json = new JsonSerializerSettings
         {
             ObjectCreationHandling = ObjectCreationHandling.Replace,
-            Formatting = Formatting.Indented
+            Formatting = Newtonsoft.Json.Formatting.Indented
         };
 
         /// <summary>
