@@ -61,12 +61,16 @@ namespace EvraTor
                 var builder = new SqlConnectionStringBuilder
                 {
                     DataSource = GetProperty(uiConnectionInfo, "ServerName") as string ?? "",
-                    ApplicationName = "EvraTor",
-                    TrustServerCertificate = true
+                    ApplicationName = "EvraTor"
                 };
-                if ((GetProperty(uiConnectionInfo, "AdvancedOptions") as NameValueCollection)?["DATABASE"] is string database
-                    && database.Length > 0)
+                // The connect dialog's own choices travel in AdvancedOptions.
+                var advanced = GetProperty(uiConnectionInfo, "AdvancedOptions") as NameValueCollection;
+                if (advanced?["DATABASE"] is string database && database.Length > 0)
                     builder.InitialCatalog = database;
+                if (bool.TryParse(advanced?["ENCRYPT_CONNECTION"], out bool encrypt))
+                    builder.Encrypt = encrypt;
+                if (bool.TryParse(advanced?["TRUST_SERVER_CERTIFICATE"], out bool trust))
+                    builder.TrustServerCertificate = trust;
 
                 var user = GetProperty(uiConnectionInfo, "UserName") as string;
                 switch (Convert.ToInt32(GetProperty(uiConnectionInfo, "AuthenticationType") ?? 0))
