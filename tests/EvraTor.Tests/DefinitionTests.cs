@@ -26,6 +26,15 @@ namespace EvraTor.Tests
         }
 
         [Fact]
+        public void Column_types_read_catalog_byte_lengths_as_written()
+        {
+            Assert.Equal("nvarchar(50)", Cache.SchemaCache.TypeText("nvarchar", 100, 0, 0));
+            Assert.Equal("varbinary(max)", Cache.SchemaCache.TypeText("varbinary", -1, 0, 0));
+            Assert.Equal("decimal(18,2)", Cache.SchemaCache.TypeText("decimal", 9, 18, 2));
+            Assert.Equal("int", Cache.SchemaCache.TypeText("int", 4, 10, 0));
+        }
+
+        [Fact]
         public void Object_names_split_into_up_to_four_bracketed_parts()
         {
             Assert.Equal((null, null, null, "t"), EditorHelper.ParseObjectName("t"));
