@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using EvraTor.Cache.Models;
-using EvraTor.Execution;
+using EvraTor.ScriptCast;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 
 namespace EvraTor.IntelliSense
@@ -39,13 +39,8 @@ namespace EvraTor.IntelliSense
                 whole.Accept(collector);
                 return collector.Tables;
             }
-            for (int start = 0; start < documentText.Length;)
-            {
-                var (batchStart, batchEnd) = CurrentStatementFinder.BatchAt(documentText, start);
-                Parse(documentText.Substring(batchStart, batchEnd - batchStart))?.Accept(collector);
-                int next = documentText.IndexOf('\n', Math.Max(batchEnd, start));
-                start = next < 0 ? documentText.Length : next + 1;
-            }
+            foreach (var batch in BatchSplitter.Split(documentText))
+                Parse(batch.Text)?.Accept(collector);
             return collector.Tables;
         }
 

@@ -65,7 +65,6 @@ namespace EvraTor.IntelliSense
                 case TSqlTokenType.Distinct:
                 case TSqlTokenType.All:
                 case TSqlTokenType.Comma:
-                    return true;
                 case TSqlTokenType.Percent:
                     return true;
                 case TSqlTokenType.Identifier:

@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using EvraTor.Export;
 using EvraTor.Formatting;
 
 namespace EvraTor.IntelliSense
@@ -16,7 +17,7 @@ namespace EvraTor.IntelliSense
         {
             if (string.IsNullOrEmpty(name) || (Regular.IsMatch(name) && !IsReservedKeyword(name)))
                 return name;
-            return "[" + name.Replace("]", "]]") + "]";
+            return ExportStatements.Quote(name);
         }
 
         /// <summary>As QuoteIfNeeded, but @variables and #temp tables are written as they are.</summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using EvraTor.ResultsGrid.Data;
 using MiniExcelLibs;
 
 namespace EvraTor.ResultsGrid
@@ -51,9 +52,7 @@ namespace EvraTor.ResultsGrid
 				// names go in as the first row.
 				keys[ c ] = "c" + c;
 				header[ keys[ c ] ] = data.ColumnNames[ c ] ?? "";
-				string type = data.SqlTypes?[ c ]?.Trim() ?? "";
-				int paren = type.IndexOf( '(' );
-				types[ c ] = paren > 0 ? type.Substring( 0, paren ).Trim() : type;
+				types[ c ] = InFilterBuilder.BaseType( data.SqlTypes?[ c ] ) ?? "";
 			}
 
 			var rows = new List<Dictionary<string, object>>( data.Rows.Count + 1 ) { header };

@@ -62,7 +62,7 @@ namespace EvraTor.ResultsGrid.Data
 
 		// "nvarchar(50)" → "nvarchar"; null / empty → null (unknown), so the
 		// caller falls back to inferring from the values.
-		private static string BaseType( string sqlType )
+		internal static string BaseType( string sqlType )
 		{
 			if( string.IsNullOrWhiteSpace( sqlType ) )
 				return null;
