@@ -18,8 +18,9 @@ namespace EvraTor.Formatting
 
     /// <summary>
     /// The formatting engine: ScriptDom parses the script and its generator writes each statement
-    /// anew under the options. The generator drops comments, so each statement's comments are
-    /// written on their own lines before it, and GO separators stay between the batches.
+    /// anew under the options, with the comments inside it where they were and its own semicolon.
+    /// Comments between statements are written on their own lines, and GO separators stay between
+    /// the batches.
     /// </summary>
     public sealed class SqlFormatterService
     {
@@ -50,15 +51,31 @@ namespace EvraTor.Formatting
             {
                 foreach (var statement in batch.Statements)
                 {
-                    // The separators and comments before the statement, then those inside it.
-                    Trivia(tokens, next, statement.LastTokenIndex + 1, lines);
-                    generator.GenerateScript(statement, out string text);
-                    lines.Add(text.Trim());
+                    // The separators and comments before the statement; those inside it stay in place.
+                    Trivia(tokens, next, statement.FirstTokenIndex, lines);
+                    lines.Add(Generate(generator, statement, sql.Substring(statement.StartOffset, statement.FragmentLength),
+                        tokens[statement.LastTokenIndex].TokenType == TSqlTokenType.Semicolon));
                     next = statement.LastTokenIndex + 1;
                 }
             }
             Trivia(tokens, next, tokens.Count, lines);
             return SqlFormatResult.Ok(string.Join(Environment.NewLine, lines));
+        }
+
+        /// <summary>
+        /// The generator keeps comments only when it writes a whole script, and then ends every
+        /// statement with a semicolon: so the statement's own text is parsed as a script of its own,
+        /// and only the semicolon the statement had is kept.
+        /// </summary>
+        private static string Generate(Sql170ScriptGenerator generator, TSqlStatement statement, string text, bool ownSemicolon)
+        {
+            TSqlFragment own;
+            IList<ParseError> errors;
+            using (var reader = new StringReader(text))
+                own = new TSql170Parser(true).Parse(reader, out errors);
+            generator.GenerateScript(errors.Count == 0 ? own : statement, out string result);
+            result = result.Trim().TrimEnd(';');
+            return ownSemicolon ? result + ";" : result;
         }
 
         /// <summary>Comments and GO separators in tokens [from, to), one line each.</summary>
@@ -80,6 +97,7 @@ namespace EvraTor.Formatting
             bool stacked = o.SelectColumnLayout != SelectColumnLayoutOption.SameLine;
             return new SqlScriptGeneratorOptions
             {
+                PreserveComments = true,
                 KeywordCasing = o.KeywordCase == CasingOption.Lower ? KeywordCasing.Lowercase : KeywordCasing.Uppercase,
                 BuiltInFunctionCasing = o.BuiltInFunctionCase == CasingOption.Upper ? BuiltInFunctionCasing.Uppercase
                     : o.BuiltInFunctionCase == CasingOption.Lower ? BuiltInFunctionCasing.Lowercase

@@ -22,6 +22,17 @@ namespace EvraTor.Tests
             Assert.Equal(doc.Length, result.End);
             Assert.StartsWith("SELECT b,\n  ", result.Replacement.Replace("\r\n", "\n"));
             Assert.Contains("\n  WHERE b = 1\n  ", result.Replacement.Replace("\r\n", "\n"));
+
+            const string two = "select id from dbo.t group by id;\r\nwith c as (select 1 as a) select a from c;";
+            var both = SelectionFormatter.Format(two, 0, two.Length, new FormatterOptions());
+            Assert.Contains("GROUP BY id;\r\nWITH", both.Replacement);
+            Assert.EndsWith("FROM c;", both.Replacement);
+
+            const string proc = "create procedure dbo.p as\r\nbegin\r\n  -- close what is old\r\n  update dbo.t set v = 1;\r\n"
+                + "  /* then report */\r\n  select id from dbo.t;\r\nend";
+            var body = SelectionFormatter.Format(proc, 0, proc.Length, new FormatterOptions()).Replacement.Replace("\r\n", "\n");
+            Assert.StartsWith("CREATE PROCEDURE", body);
+            Assert.Matches("BEGIN\n +-- close what is old\n +UPDATE dbo.t\n.*\n +/\\* then report \\*/\n +SELECT id", body);
         }
 
         [Fact]
@@ -88,7 +99,7 @@ namespace EvraTor.Tests
             var result = new SqlFormatterService(new FormatterOptions()).Format("-- first\nselect 1\ngo\nselect /* two */ 2");
 
             Assert.True(result.Success, result.ErrorMessage);
-            Assert.Equal(new[] { "-- first", "SELECT 1", "go", "/* two */", "SELECT 2" },
+            Assert.Equal(new[] { "-- first", "SELECT 1", "go", "SELECT /* two */", "       2" },
                 result.FormattedSql.Replace("\r\n", "\n").Split('\n'));
         }
 
