@@ -27,29 +27,34 @@ namespace EvraTor.IntelliSense
         public static LocalTable Find(IReadOnlyList<LocalTable> tables, string name) =>
             tables?.FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
 
-        /// <summary>A batch that does not parse declares nothing; the others still count.</summary>
+        /// <summary>
+        /// When the document does not parse, each batch is read on its own, and a batch that does
+        /// not parse (the one being typed) still declares the statements the parser did read.
+        /// </summary>
         public static IReadOnlyList<LocalTable> Scan(string documentText)
         {
             var collector = new Collector();
             if (string.IsNullOrWhiteSpace(documentText))
                 return collector.Tables;
 
-            if (Parse(documentText) is { } whole)
+            var whole = Parse(documentText, out bool parsed);
+            if (parsed)
             {
                 whole.Accept(collector);
                 return collector.Tables;
             }
             foreach (var batch in BatchSplitter.Split(documentText))
-                Parse(batch.Text)?.Accept(collector);
+                Parse(batch.Text, out _)?.Accept(collector);
             return collector.Tables;
         }
 
-        private static TSqlFragment Parse(string sql)
+        private static TSqlFragment Parse(string sql, out bool parsed)
         {
             using (var reader = new StringReader(sql))
             {
                 var fragment = new TSql170Parser(true).Parse(reader, out var errors);
-                return errors.Count == 0 ? fragment : null;
+                parsed = errors.Count == 0;
+                return fragment;
             }
         }
 

@@ -83,7 +83,7 @@ namespace EvraTor.Tests
         {
             const string doc = "CREATE TABLE #t (id int IDENTITY, a int, b int, c AS a + b, v rowversion)\nINSERT INTO #t (a, ";
             var slot = ColumnListSlot.Find(doc, doc.Length);
-            var table = LocalTableScanner.Find(LocalTableScanner.Scan(doc.Substring(0, doc.IndexOf('\n'))), slot.Target.Name);
+            var table = LocalTableScanner.Find(LocalTableScanner.Scan(doc), slot.Target.Name);
 
             var offered = table.Columns.Where(c => UpdateTemplateBuilder.IsSettable(c) && !slot.Listed.Contains(c.ColumnName))
                 .Select(c => c.ColumnName);
