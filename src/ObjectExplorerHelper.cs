@@ -94,7 +94,8 @@ namespace EvraTor
             {
                 case "TR": return Step("Table", obj.ParentSchema, obj.ParentName) + $"/Trigger[@Name='{Urn(obj.Name)}']";
                 case "V": return Step("View", obj.Schema, obj.Name);
-                case "P": case "PC": case "X": return Step("StoredProcedure", obj.Schema, obj.Name);
+                case "P": case "PC": return Step("StoredProcedure", obj.Schema, obj.Name);
+                case "X": return Step("ExtendedStoredProcedure", obj.Schema, obj.Name);
                 case "FN": case "IF": case "TF": case "FS": case "FT": return Step("UserDefinedFunction", obj.Schema, obj.Name);
                 case "SN": return Step("Synonym", obj.Schema, obj.Name);
                 default: return Step("Table", obj.Schema, obj.Name);

@@ -122,10 +122,12 @@ ORDER BY s.name, o.name, c.column_id;";
 
         /// <summary>
         /// A type as it is written: sys.columns counts bytes, so a Unicode character type's length
-        /// is halved, and -1 stands for max.
+        /// is halved, -1 stands for max, and a time type keeps its scale (left out, it means 7).
         /// </summary>
         internal static string TypeText(string type, short maxLength, byte precision, byte scale)
         {
+            if (type?.ToLowerInvariant() is "datetime2" or "time" or "datetimeoffset")
+                return $"{type}({scale})";
             int length = maxLength;
             if (length > 0 && (string.Equals(type, "nchar", StringComparison.OrdinalIgnoreCase) || string.Equals(type, "nvarchar", StringComparison.OrdinalIgnoreCase)))
                 length /= 2;

@@ -4,6 +4,8 @@ using System.Globalization;
 using System.IO;
 using EvraTor.ResultsGrid.Data;
 using MiniExcelLibs;
+using MiniExcelLibs.Attributes;
+using MiniExcelLibs.OpenXml;
 
 namespace EvraTor.ResultsGrid
 {
@@ -39,6 +41,8 @@ namespace EvraTor.ResultsGrid
 		private static readonly HashSet<string> ExactNumbers = new HashSet<string>( StringComparer.OrdinalIgnoreCase ) { "decimal", "numeric", "money", "smallmoney" };
 		private static readonly HashSet<string> FloatNumbers = new HashSet<string>( StringComparer.OrdinalIgnoreCase ) { "float", "real" };
 		private static readonly HashSet<string> DateTimes = new HashSet<string>( StringComparer.OrdinalIgnoreCase ) { "date", "datetime", "datetime2", "smalldatetime" };
+		/// <summary>Excel's built-in date format hides the time of day, so date-time columns get their own.</summary>
+		private const string DateTimeFormat = "yyyy-mm-dd hh:mm:ss.000";
 
 		public static XlsxWriteResult Write( Stream stream, ResultGridData data, string sheetName )
 		{
@@ -46,6 +50,7 @@ namespace EvraTor.ResultsGrid
 			var keys = new string[ data.ColumnNames.Length ];
 			var types = new string[ keys.Length ];
 			var header = new Dictionary<string, object>();
+			var dateColumns = new List<DynamicExcelColumn>();
 			for( int c = 0; c < keys.Length; c++ )
 			{
 				// Grid columns may share a name, so the sheet's own keys are positional and the
@@ -53,6 +58,8 @@ namespace EvraTor.ResultsGrid
 				keys[ c ] = "c" + c;
 				header[ keys[ c ] ] = data.ColumnNames[ c ] ?? "";
 				types[ c ] = InFilterBuilder.BaseType( data.SqlTypes?[ c ] ) ?? "";
+				if( DateTimes.Contains( types[ c ] ) )
+					dateColumns.Add( new DynamicExcelColumn( keys[ c ] ) { Format = DateTimeFormat, Width = DateTimeFormat.Length } );
 			}
 
 			var rows = new List<Dictionary<string, object>>( data.Rows.Count + 1 ) { header };
@@ -64,7 +71,8 @@ namespace EvraTor.ResultsGrid
 				rows.Add( row );
 			}
 
-			MiniExcel.SaveAs( stream, rows, printHeader: false, sheetName: sheetName );
+			MiniExcel.SaveAs( stream, rows, printHeader: false, sheetName: sheetName,
+				configuration: new OpenXmlConfiguration { DynamicColumns = dateColumns.ToArray() } );
 			return result;
 		}
 

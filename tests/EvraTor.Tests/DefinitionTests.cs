@@ -32,6 +32,7 @@ namespace EvraTor.Tests
             Assert.Equal("varbinary(max)", Cache.SchemaCache.TypeText("varbinary", -1, 0, 0));
             Assert.Equal("decimal(18,2)", Cache.SchemaCache.TypeText("decimal", 9, 18, 2));
             Assert.Equal("int", Cache.SchemaCache.TypeText("int", 4, 10, 0));
+            Assert.Equal("datetime2(0)", Cache.SchemaCache.TypeText("datetime2", 6, 19, 0));
         }
 
         [Fact]
@@ -62,6 +63,7 @@ namespace EvraTor.Tests
             Assert.Equal(ConnectionHelper.NormalizeHarvestedDataSource("HOST\\SQL"), ConnectionHelper.NormalizeHarvestedDataSource("tcp:host\\sql,1433"));
             Assert.Equal("(local)", ConnectionHelper.NormalizeHarvestedDataSource("localhost"));
             Assert.Equal("Table[@Name='Orders' and @Schema='dbo']/Trigger[@Name='tr''x']", ObjectExplorerHelper.ObjectUrn(trigger));
+            Assert.StartsWith("ExtendedStoredProcedure[", ObjectExplorerHelper.ObjectUrn(new SchemaQueryService.ResolvedObject { Type = "X", Name = "xp_x", Schema = "sys" }));
         }
     }
 }

@@ -26,21 +26,27 @@ namespace EvraTor.Tests
         [Fact]
         public void ExportToExcel_writes_the_selected_columns_with_a_header_and_typed_values()
         {
-            var grid = Grid(new[] { "id", "name", "note" }, new[] { "int", "nvarchar(10)", "varchar(5)" },
-                new[] { "1", "Ann", "x" }, new[] { "2", null, "y" });
-            Select(grid, 0, 1, 1, 2);
+            var grid = Grid(new[] { "id", "name", "at", "note" }, new[] { "int", "nvarchar(10)", "datetime2(3)", "varchar(5)" },
+                new[] { "1", "Ann", "2024-03-05 14:30:00.123", "x" }, new[] { "2", null, null, "y" });
+            Select(grid, 0, 1, 1, 3);
 
             Assert.True(ExportToExcelCommand.TryReadSelection(grid, out var data, out var refusal), refusal);
             var stream = new MemoryStream();
             var result = XlsxWriter.Write(stream, data, "Results");
-            string sheet;
+            string sheet, styles;
             using (var zip = new ZipArchive(new MemoryStream(stream.ToArray())))
-            using (var reader = new StreamReader(zip.Entries.First(e => e.FullName.EndsWith("sheet1.xml")).Open()))
-                sheet = reader.ReadToEnd();
+            {
+                using (var reader = new StreamReader(zip.Entries.First(e => e.FullName.EndsWith("sheet1.xml")).Open()))
+                    sheet = reader.ReadToEnd();
+                using (var reader = new StreamReader(zip.GetEntry("xl/styles.xml").Open()))
+                    styles = reader.ReadToEnd();
+            }
 
-            Assert.Equal(new[] { "id", "name" }, data.ColumnNames);
+            Assert.Equal(new[] { "id", "name", "at" }, data.ColumnNames);
             Assert.Null(data.Rows[1][1]);
-            Assert.Equal((2, 2), (result.Rows, result.Columns));
+            Assert.Equal((2, 3), (result.Rows, result.Columns));
+            Assert.Contains("><x:v>45356.6041680", sheet);
+            Assert.Contains("formatCode=\"yyyy-mm-dd hh:mm:ss.000\"", styles);
             Assert.Contains(">id<", sheet);
             Assert.Contains(">Ann<", sheet);
             Assert.Contains("t=\"n\"", sheet);

@@ -185,11 +185,12 @@ namespace EvraTor.ResultsGrid.Columns
                     var selection = new BlockOfCellsCollection();
                     // The block spans the current row only; SelectionColumn maps the storage
                     // column to whatever the grid selects.
-                    selection.Add(new BlockOfCells(currentRow, ResultsGridReader.SelectionColumn(grid, entry.StorageColumn)));
+                    int column = ResultsGridReader.SelectionColumn(grid, entry.StorageColumn);
+                    selection.Add(new BlockOfCells(currentRow, column));
                     grid.SelectedCells = selection;
                     // Only called with rows present, since there is no valid row index in an empty
                     // grid.
-                    grid.EnsureCellIsVisible(currentRow, entry.StorageColumn);
+                    grid.EnsureCellIsVisible(currentRow, column);
                 }
             }
             catch (Exception ex)
