@@ -149,6 +149,10 @@ namespace EvraTor.Tests
             Assert.Equal(new[] { (1, 2), (5, 5) }, hunks);
             Assert.Equal(("b", "B2", 2, 2), (rows[1].Left, rows[1].Right, rows[1].LeftNumber, rows[1].RightNumber));
             Assert.Empty(LineDiff.Hunks(LineDiff.Compare("x  y", "x y", false, true)));
+            Assert.Empty(LineDiff.Hunks(LineDiff.Compare("CREATE VIEW v AS SELECT Id FROM t WHERE Id > 0",
+                "CREATE VIEW v AS\nSELECT Id\nFROM t WHERE Id > 0", false, true)));
+            var leftOnly = LineDiff.Compare("CREATE TABLE t (\n  id int)", null, false, true);
+            Assert.Equal(new[] { (DiffKind.LeftOnly, 0), (DiffKind.LeftOnly, 0) }, leftOnly.Select(r => (r.Kind, r.RightNumber)).ToArray());
         }
     }
 }

@@ -49,6 +49,8 @@ namespace EvraTor.SchemaCompare.Engine
             var comparer = ignoreCase ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
             string Key(string line) => ignoreWhitespace ? Blanks.Replace(line, " ").Trim() : line;
             bool Same(int i, int j) => comparer.Equals(Key(a[i]), Key(b[j]));
+            // Texts the compare calls equal (laid out on other lines) differ in no row.
+            bool equal = ignoreWhitespace && AreEqual(left, right, ignoreCase, true);
 
             int head = 0;
             while (head < a.Count && head < b.Count && Same(head, head)) head++;
@@ -81,7 +83,7 @@ namespace EvraTor.SchemaCompare.Engine
                     var row = new DiffLine();
                     if (x < toX) { row.Left = a[x]; row.LeftNumber = ++x; }
                     if (y < toY) { row.Right = b[y]; row.RightNumber = ++y; }
-                    row.Kind = row.Left != null && row.Right != null ? DiffKind.Changed
+                    row.Kind = equal ? DiffKind.Same : row.Left != null && row.Right != null ? DiffKind.Changed
                         : row.Left != null ? DiffKind.LeftOnly : DiffKind.RightOnly;
                     rows.Add(row);
                 }
@@ -115,8 +117,11 @@ namespace EvraTor.SchemaCompare.Engine
             return hunks;
         }
 
+        /// <summary>No text, as on the side an object is missing from, has no lines.</summary>
         internal static List<string> Lines(string text, bool ignoreWhitespace)
         {
+            if (string.IsNullOrEmpty(text))
+                return new List<string>();
             var lines = (text ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
             if (!ignoreWhitespace)
                 return lines.ToList();
