@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using EvraTor.ResultsGrid.Find;
 using Microsoft.SqlServer.Management.UI.Grid;
 
 namespace EvraTor.ResultsGrid.Aggregates
@@ -28,9 +29,7 @@ namespace EvraTor.ResultsGrid.Aggregates
 			var storageAt = new int[ columns ];
 			for( int storage = 0; storage < columns; storage++ )
 			{
-				int ui = storage;
-				try { ui = grid.GetUIColumnIndexByStorageIndex( storage ); }
-				catch { /* the grid keeps storage order */ }
+				int ui = ResultsGridReader.SelectionColumn( grid, storage );
 				storageAt[ ui >= 0 && ui < columns ? ui : storage ] = storage;
 			}
 
