@@ -79,7 +79,7 @@ namespace EvraTor.Execution
                     _package,
                     ex.Message,
                     Title + " - Error",
-                    OLEMSGICON.OLEMSGICON_INFO,
+                    OLEMSGICON.OLEMSGICON_CRITICAL,
                     OLEMSGBUTTON.OLEMSGBUTTON_OK,
                     OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST);
             }

@@ -175,7 +175,10 @@ namespace EvraTor.Formatting
                     sb.Append(piece);
                     continue;
                 }
-                else if (p.KeywordCase != CasingOption.Unchanged && IsReservedKeyword(t))
+                else if (p.KeywordCase != CasingOption.Unchanged && IsReservedKeyword(t)
+                         // A built-in function name before "(", such as LEFT or CONVERT, is FunctionCase's.
+                         && !(PostProcessor.BuiltInFunctions.Contains(piece) && i + 1 < tokens.Count
+                              && tokens[i + 1].TokenType == Microsoft.SqlServer.TransactSql.ScriptDom.TSqlTokenType.LeftParenthesis))
                 {
                     piece = p.KeywordCase == CasingOption.Upper
                         ? piece.ToUpperInvariant() : piece.ToLowerInvariant();

@@ -42,7 +42,7 @@ namespace EvraTor.Formatting
         };
 
         /// <summary>The built-in functions whose case the FunctionCase rule sets.</summary>
-        private static readonly HashSet<string> BuiltInFunctions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        internal static readonly HashSet<string> BuiltInFunctions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "ABS", "ACOS", "APP_NAME", "APPROX_COUNT_DISTINCT", "ASCII", "ASIN", "ATAN", "ATN2", "AVG",
             "CAST", "CEILING", "CHAR", "CHARINDEX", "CHECKSUM", "CHOOSE", "COALESCE", "COL_NAME",

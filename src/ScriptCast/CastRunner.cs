@@ -66,9 +66,9 @@ namespace EvraTor.ScriptCast
         public CastStatus Status
         {
             get { return _status; }
-            // StatusText, IsFailed and IsWarning read Status, so the setter raises them too. Any
-            // new property derived from Status needs its own Raise here.
-            set { _status = value; Raise(); Raise(nameof(StatusText)); Raise(nameof(IsFailed)); Raise(nameof(IsWarning)); }
+            // StatusText, IsFailed, IsWarning and DurationText read Status, so the setter raises them
+            // too. Any new property derived from Status needs its own Raise here.
+            set { _status = value; Raise(); Raise(nameof(StatusText)); Raise(nameof(IsFailed)); Raise(nameof(IsWarning)); Raise(nameof(DurationText)); }
         }
         public TxOutcome Transaction
         {

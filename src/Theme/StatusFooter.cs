@@ -27,7 +27,7 @@ namespace EvraTor.Theme
     /// SemiBold and Foreground is bound to the <c>"SqlxHighlight"</c> theme resource. On
     /// return to idle the element's previous local values are restored (or cleared when
     /// there were none); a Foreground that was a resource reference is bound again to its
-    /// resource key.
+    /// resource key, and one that was a data binding gets its binding back.
     /// </para>
     /// </remarks>
     public static class StatusFooter
@@ -136,10 +136,11 @@ namespace EvraTor.Theme
                     _fontWeight = text.ReadLocalValue(TextBlock.FontWeightProperty),
                     _foreground = text.ReadLocalValue(TextBlock.ForegroundProperty),
                 };
-                // A local value that is not a Brush is taken to be a resource reference;
-                // re-binding its key on restore keeps theme switches working, where writing the
-                // captured value back would not.
-                if (look._foreground != DependencyProperty.UnsetValue && !(look._foreground is System.Windows.Media.Brush))
+                // A local value that is neither a Brush nor a data binding is taken to be a resource
+                // reference; re-binding its key on restore keeps theme switches working, where
+                // writing the captured value back would not.
+                if (look._foreground != DependencyProperty.UnsetValue && !(look._foreground is System.Windows.Media.Brush)
+                    && !(look._foreground is BindingExpressionBase))
                 {
                     // When the key cannot be read, the muted brush key stands in so the restored
                     // text still follows the theme.
@@ -155,6 +156,10 @@ namespace EvraTor.Theme
                 if (_foregroundKey != null)
                 {
                     text.SetResourceReference(TextBlock.ForegroundProperty, _foregroundKey);
+                }
+                else if (_foreground is BindingExpressionBase binding)
+                {
+                    BindingOperations.SetBinding(text, TextBlock.ForegroundProperty, binding.ParentBindingBase);
                 }
                 else
                 {

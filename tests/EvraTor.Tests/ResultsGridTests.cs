@@ -93,6 +93,12 @@ namespace EvraTor.Tests
 
             Assert.Equal(CopyAsInFilterCommand.SelectionShape.ManyColumns, shape);
             Assert.Equal(new[] { (1, 1), (3, 3) }, ranges.Select(r => (r.ColStart, r.ColEnd)));
+
+            // One on-screen column reads the storage column shown there, not the one at its index.
+            grid.SelectedCells.Clear();
+            Select(grid, 0, 1, 0, 1);
+            CopyAsInFilterCommand.ReadSelection(grid, true, out int column, out _);
+            Assert.Equal(3, column);
         }
 
         [Fact]
