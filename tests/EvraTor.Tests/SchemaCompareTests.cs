@@ -40,6 +40,28 @@ namespace EvraTor.Tests
             Assert.Contains("CREATE OR ALTER PROCEDURE dbo.GetOrders AS SELECT Id FROM dbo.Orders", script.Text);
             Assert.Contains("DROP PROCEDURE IF EXISTS [dbo].[Gone]", script.Text);
             Assert.Equal((1, 1, 1), (script.Created, script.Altered, script.Dropped));
+
+            // A REVIEW quotes the source's definition in a comment that its own comments can't end.
+            SchemaSet seeded = Set("CREATE SEQUENCE dbo.S /* seed */ START WITH 1"), plain = Set("CREATE SEQUENCE dbo.S START WITH 5");
+            var review = ChangeScripter.Generate(SchemaComparer.Compare(seeded, plain, options), seeded, plain, options, new ScriptOptions { LeftToRight = true });
+            new Microsoft.SqlServer.TransactSql.ScriptDom.TSql170Parser(true).Parse(new System.IO.StringReader(review.Text), out var errors);
+            Assert.Contains("/ * seed * /", review.Text);
+            Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void A_project_leaves_out_the_files_its_wildcard_items_exclude()
+        {
+            string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
+            System.IO.Directory.CreateDirectory(root);
+            foreach (var name in new[] { "Orders.sql", "SeedData.sql" })
+                System.IO.File.WriteAllText(System.IO.Path.Combine(root, name), "SELECT 1");
+            System.IO.File.WriteAllText(System.IO.Path.Combine(root, "Db.sqlproj"),
+                "<Project><ItemGroup><Build Include=\"*.sql\" /><None Include=\"Seed*.sql\" /></ItemGroup></Project>");
+
+            var source = SourceLoader.Resolve(System.IO.Path.Combine(root, "Db.sqlproj"));
+
+            Assert.Equal(new[] { "Orders.sql" }, source.Files.Select(System.IO.Path.GetFileName));
         }
 
         [Fact]

@@ -115,7 +115,7 @@ namespace EvraTor.SchemaCompare.Engine {
                 _result.Warnings.Add(message);
                 var sb = new StringBuilder("-- REVIEW: ").Append(message);
                 if (!string.IsNullOrWhiteSpace(definition))
-                    sb.Append("\r\n/*\r\n").Append(definition.Trim().Replace("*/", "* /")).Append("\r\n*/");
+                    sb.Append("\r\n/*\r\n").Append(definition.Trim().Replace("*/", "* /").Replace("/*", "/ *")).Append("\r\n*/");
                 _phases[phase].Add(sb.ToString());
             }
 
@@ -892,7 +892,7 @@ namespace EvraTor.SchemaCompare.Engine {
                     if (blocked && LeadingWords(st.Text, 1).FirstOrDefault() == "CREATE") continue;
                     string undo = Undo(parsed);
                     if (undo != null) batches.Add(undo);
-                    else if (source.Count > 0)
+                    else
                         Review(phase, owner.Type + " " + Qualified(owner) + ": a statement only on the target isn't undone: " + FirstLine(st.Text));
                 }
                 // When extended properties are ignored, they are still scripted for a new object,

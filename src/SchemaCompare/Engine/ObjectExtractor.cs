@@ -123,6 +123,8 @@ namespace EvraTor.SchemaCompare.Engine
             // (custom extension functions, sqlcmd directives, legacy syntax). Re-parse batch by batch:
             // the readable batches keep their objects, the rest are lifted by header text below.
             int line = 0;
+            // SETs in a batch of their own lead into the next batch's object, as in the whole-file path.
+            List<SourceStatement> pendingSets = new List<SourceStatement>();
             // Regex.Split drops the GO separator lines themselves, and the repeat count of "GO 5"
             // goes with them.
             foreach (string batch in GoLine.Split(text))
@@ -135,13 +137,16 @@ namespace EvraTor.SchemaCompare.Engine
                 TSqlScript part = Sql.NewParser().Parse(new StringReader(batch), out IList<ParseError> partErrors) as TSqlScript;
                 if (partErrors.Count == 0)
                 {
-                    ExtractScript(part, file, relative, items);
+                    ExtractScript(part, file, relative, items, pendingSets);
                     continue;
                 }
                 ParseError err = partErrors[0];
                 warnings.Add(string.Format("{0}: batch {1} didn't parse (line {2}: {3}); compared as text.",
                     relative, line, err.Line, err.Message));
-                items.Add(Unparsed(file, relative, batch, line));
+                Extracted unparsed = Unparsed(file, relative, batch, line);
+                unparsed.Statements.InsertRange(0, pendingSets);
+                pendingSets.Clear();
+                items.Add(unparsed);
             }
             return items;
         }
@@ -234,12 +239,13 @@ namespace EvraTor.SchemaCompare.Engine
             return item;
         }
 
-        private static void ExtractScript(TSqlScript script, string file, string relative, List<Extracted> items)
+        private static void ExtractScript(TSqlScript script, string file, string relative, List<Extracted> items,
+                                          List<SourceStatement> pendingSets = null)
         {
             // cursor marks the first token not yet given to a statement.
             IList<TSqlParserToken> tokens = script.ScriptTokenStream;
             int cursor = 0;
-            List<SourceStatement> pendingSets = new List<SourceStatement>();
+            pendingSets ??= new List<SourceStatement>();
 
             foreach (TSqlBatch batch in script.Batches)
             {
@@ -265,7 +271,7 @@ namespace EvraTor.SchemaCompare.Engine
                     if (statement is SetOnOffStatement or SetTextSizeStatement or SetCommandStatement)
                     {
                         // SETs are held back, not turned into objects. SETs after the last
-                        // statement of a script are never attached to any object.
+                        // statement of a file are never attached to any object.
                         pendingSets.Add(new SourceStatement(file, relative, sql, true));
                         continue;
                     }

@@ -127,6 +127,9 @@ namespace EvraTor.SchemaCompare.Engine
             var excluded = new HashSet<string>(ItemPaths("None", "PreDeploy", "PostDeploy", "Content"), StringComparer.OrdinalIgnoreCase);
             foreach (var r in items.Where(e => e.Name.LocalName == "Build" && e.Attribute("Remove") != null))
                 excluded.Add(Path.GetFullPath(Path.Combine(root, ((string)r.Attribute("Remove")).Replace('/', '\\'))));
+            // A wildcard pattern stands for the files it matches on disk.
+            foreach (var pattern in excluded.Where(p => p.Contains("*")).ToList())
+                excluded.UnionWith(ExpandWildcard(pattern));
 
             var isSdk = doc.Root?.Attribute("Sdk") != null || (doc.Root != null && doc.Root.Elements().Any(e => e.Name.LocalName == "Sdk"));
             var includes = items.Where(e => e.Name.LocalName == "Build" && e.Attribute("Include") != null)
@@ -160,8 +163,8 @@ namespace EvraTor.SchemaCompare.Engine
 
         private static IEnumerable<string> ExpandWildcard(string pattern)
         {
-            // Wildcards resolve to the directory part before the '*',
-            // searched recursively when the pattern uses "**".
+            // Wildcards resolve to the directory part before the '*', searched recursively when
+            // the pattern uses "**", for files matching the pattern's last part ("*.sql", "Seed*.sql").
             var star = pattern.IndexOf('*');
             // For "Tables\**\*.sql" the text before the star is "Tables\", and GetDirectoryName of
             // that gives the Tables folder to search.
@@ -170,7 +173,7 @@ namespace EvraTor.SchemaCompare.Engine
             if (!Directory.Exists(dir)) return Enumerable.Empty<string>();
             bool recursive = pattern.Contains("**");
             // bin and obj are build output and are skipped.
-            return Directory.GetFiles(dir, "*.sql", recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
+            return Directory.GetFiles(dir, Path.GetFileName(pattern), recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
                 .Where(IsSqlFile).Where(f => !InBuildOutput(dir, f));
         }
 

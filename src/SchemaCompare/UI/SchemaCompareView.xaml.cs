@@ -31,6 +31,8 @@ namespace EvraTor.SchemaCompare.UI
         private SchemaSet _right;
         private List<CompareItem> _items = new List<CompareItem>();
         private bool _busy;
+        // Counts recompares, so only the latest one started writes its items to the list.
+        private int _recompares;
 
         public SchemaCompareView()
         {
@@ -208,8 +210,8 @@ namespace EvraTor.SchemaCompare.UI
                     message => Dispatcher.BeginInvoke(new Action(() => SetStatus(message))));
                 Task<SchemaSet> rightLoad = LoadSource(rightPath, rightConnection, "Right",
                     message => Dispatcher.BeginInvoke(new Action(() => SetStatus(message))));
-                _left = await leftLoad;
-                _right = await rightLoad;
+                // Both sides are kept only once both loaded, so a failed side leaves the old pair.
+                (_left, _right) = (await leftLoad, await rightLoad);
 
                 // History is only updated after both sides loaded. A path that failed to load is
                 // never remembered.
@@ -306,7 +308,10 @@ namespace EvraTor.SchemaCompare.UI
 
             // Comparing is the expensive part, too much for an option
             // toggle's debounce to wait on the UI thread with.
-            _items = await Task.Run(() => SchemaComparer.Compare(left, right, options));
+            int run = ++_recompares;
+            List<CompareItem> items = await Task.Run(() => SchemaComparer.Compare(left, right, options));
+            if (run != _recompares) return;
+            _items = items;
 
             // Scripting stays disabled until the first comparison has produced items.
             ScriptButton.IsEnabled = true;
