@@ -116,12 +116,12 @@ namespace EvraTor.Align
                 var endPoint = document.CreateEditPoint();
                 endPoint.MoveToLineAndOffset(last, 1);
                 endPoint.EndOfLine();
-                string paneled = startPoint.GetText(endPoint);
+                string lines = startPoint.GetText(endPoint);
 
                 // Read per run so the aligner pads with the same tab or space style the editor
                 // uses.
                 var (useTabs, tabSize) = EditorTabSettings();
-                AlignResult result = ColumnAligner.Align(paneled, dialog.Token, dialog.EveryOccurrence, useTabs, tabSize);
+                AlignResult result = ColumnAligner.Align(lines, dialog.Token, dialog.EveryOccurrence, useTabs, tabSize);
                 if (!result.Changed)
                 {
                     SetStatusBarText($"Align On: nothing to align on \"{dialog.Token}\" — it needs to appear on two or more of the lines, outside strings and comments.");

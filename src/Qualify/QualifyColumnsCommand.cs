@@ -140,20 +140,20 @@ namespace EvraTor.Qualify
             {
                 if (result.ColumnsLeft != 0)
                     return $"{Title}: nothing changed — " +
-                        $"{_Plural(result.ColumnsLeft, "column")} could not be matched to exactly one table.";
+                        $"{Plural(result.ColumnsLeft, "column")} could not be matched to exactly one table.";
                 return $"{Title}: nothing to change.";
             }
 
             string outcome =
-                $"{Title}: aliased {_Plural(result.TablesAliased, "table")}, " +
-                $"qualified {_Plural(result.ColumnsQualified, "column")}.";
+                $"{Title}: aliased {Plural(result.TablesAliased, "table")}, " +
+                $"qualified {Plural(result.ColumnsQualified, "column")}.";
             if (result.ColumnsLeft != 0)
-                outcome += $" {_Plural(result.ColumnsLeft, "column")} left as written " +
+                outcome += $" {Plural(result.ColumnsLeft, "column")} left as written " +
                     "(not found, ambiguous, or from a source with unknown columns).";
             return outcome;
         }
 
-        private static string _Plural(int n, string noun) =>
+        private static string Plural(int n, string noun) =>
             n == 1 ? $"1 {noun}" : $"{n} {noun}s";
 
         /// <summary>Shows text on the IDE status bar.</summary>

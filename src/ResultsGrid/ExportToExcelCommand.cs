@@ -171,7 +171,7 @@ namespace EvraTor.ResultsGrid
 			SetStatusBar( summary );
 
 			string clipped = result.TruncatedCells > 0
-				? $"\n\n{result.TruncatedCells:N0} cell(s) were longer than Excel's {32767:N0}-character limit and were cut to it."
+				? $"\n\n{result.TruncatedCells:N0} cell(s) were longer than Excel's {XlsxWriter.MaxCellText:N0}-character limit and were cut to it."
 				: "";
 			string timesClipped = result.TruncatedTimes > 0
 				? $"\n\n{result.TruncatedTimes:N0} date/time value(s) had digits below the millisecond, which Excel does not keep; they were cut to the millisecond."

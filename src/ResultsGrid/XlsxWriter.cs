@@ -35,7 +35,7 @@ namespace EvraTor.ResultsGrid
 	/// </summary>
 	internal static class XlsxWriter
 	{
-		private const int MaxCellText = 32767;
+		internal const int MaxCellText = 32767;
 
 		private static readonly HashSet<string> WholeNumbers = new HashSet<string>( StringComparer.OrdinalIgnoreCase ) { "bit", "tinyint", "smallint", "int", "bigint" };
 		private static readonly HashSet<string> ExactNumbers = new HashSet<string>( StringComparer.OrdinalIgnoreCase ) { "decimal", "numeric", "money", "smallmoney" };

@@ -21,7 +21,6 @@ using EvraTor.Diagnostics;
 using EvraTor.Safety;
 using EvraTor.Settings;
 using EvraTor.Theme;
-using CastAnalysis = EvraTor.ScriptCast.ScriptCastAnalyzer;
 
 namespace EvraTor.ScriptCast;
 
@@ -944,7 +943,7 @@ public partial class ScriptCastControl : UserControl, IDisposable
 
             // Transaction-mode blockers are checked before the confirmation dialogs, so the user
             // isn't asked to confirm a cast that would then be refused.
-            var blockers = CastAnalysis.TransactionBlockers(script);
+            var blockers = ScriptCastAnalyzer.TransactionBlockers(script);
             if (blockers.Count > 0)
             {
                 System.Windows.MessageBox.Show(
@@ -1054,7 +1053,7 @@ public partial class ScriptCastControl : UserControl, IDisposable
         {
             // This second prompt applies only when the ticks came from Select All since the last
             // load or clear.
-            var analysis = CastAnalysis.Analyze(script);
+            var analysis = ScriptCastAnalyzer.Analyze(script);
             if (analysis.MayChange)
             {
                 var what = analysis.Kinds.Count > 0

@@ -133,12 +133,12 @@ namespace EvraTor.ResultsGrid.Columns
                         try { grid.GetHeaderInfo(storageIndex, out name, out Bitmap _); } catch { }
                     }
 
-                    string type2 = null;
+                    string dataType = null;
                     if (viaType != null)
                     {
                         // The type-name method is called with the 0-based index i, not
                         // storageIndex.
-                        try { type2 = viaType.Invoke(storage, new object[] { i }) as string; }
+                        try { dataType = viaType.Invoke(storage, new object[] { i }) as string; }
                         catch { viaType = null; }    // signature changed — stop trying
                     }
 
@@ -154,7 +154,7 @@ namespace EvraTor.ResultsGrid.Columns
                         StorageColumn = storageIndex,
                         Position = position,
                         Name = string.IsNullOrEmpty(name) ? $"Column {storageIndex}" : name,
-                        DataType = type2,
+                        DataType = dataType,
                         Grid = grid,
                     });
                 }

@@ -475,19 +475,19 @@ namespace EvraTor.SchemaCompare.Engine {
 
             static string AlterColumnText(ColumnDefinition column) {
                 // ALTER COLUMN takes the type, NULL-ability and length, and nothing else.
-                DefaultConstraintDefinition save_default = column.DefaultConstraint;
-                IdentityOptions save_identity = column.IdentityOptions;
-                var save_constraints = column.Constraints.ToList();
+                DefaultConstraintDefinition savedDefault = column.DefaultConstraint;
+                IdentityOptions savedIdentity = column.IdentityOptions;
+                var savedConstraints = column.Constraints.ToList();
                 column.DefaultConstraint = null;
                 column.IdentityOptions = null;
                 column.Constraints.Clear();
-                foreach (NullableConstraintDefinition n in save_constraints.OfType<NullableConstraintDefinition>())
+                foreach (NullableConstraintDefinition n in savedConstraints.OfType<NullableConstraintDefinition>())
                     column.Constraints.Add(n);
                 string text = Normalizer.GenerateCanonical(column);
-                column.DefaultConstraint = save_default;
-                column.IdentityOptions = save_identity;
+                column.DefaultConstraint = savedDefault;
+                column.IdentityOptions = savedIdentity;
                 column.Constraints.Clear();
-                foreach (ConstraintDefinition c in save_constraints)
+                foreach (ConstraintDefinition c in savedConstraints)
                     column.Constraints.Add(c);
                 return text;
             }
@@ -721,7 +721,7 @@ namespace EvraTor.SchemaCompare.Engine {
                 // Every table on the target is scanned, not only those being changed. A foreign
                 // key on an unchanged table can still point at a dropped table or a rebuilt key.
                 foreach (SchemaObject owner in _target.Objects.Values.Where(o => o.Type == SchemaObjectType.Table && !_compare.Excludes(o)).ToList()) {
-                    bool owner_dropped = _droppedTables.Contains(TableKey(owner));
+                    bool ownerDropped = _droppedTables.Contains(TableKey(owner));
                     TableShape shape = Shape(owner);
                     foreach (ConstraintPart fk in shape.Constraints.Where(c => c.IsForeignKey && c.ReferencedTable != null)) {
                         bool rebuilt = _rebuiltKeyTables.Contains(fk.ReferencedTable);
@@ -729,7 +729,7 @@ namespace EvraTor.SchemaCompare.Engine {
                         DropForeignKey(owner, shape, fk);
                         // The owner itself is being dropped, so its foreign key is only removed
                         // first. Nothing is added back.
-                        if (owner_dropped) continue;
+                        if (ownerDropped) continue;
                         // A foreign key is restored only for a rebuilt key, and only when the
                         // source's copy of the owner has a foreign key under the same key. When
                         // the referenced table is dropped, nothing is restored.

@@ -658,10 +658,10 @@ namespace EvraTor.SchemaCompare.UI
             // The clicked box's own text is passed when it is already a database reference.
             // Otherwise the other box's text is passed, so the chooser can start from the other
             // side's server.
-            string otherTeam = DatabaseSide.IsDatabase(target.Text)
+            string startFrom = DatabaseSide.IsDatabase(target.Text)
                 ? target.Text
                 : (ReferenceEquals(target, LeftPath) ? RightPath : LeftPath).Text;
-            string chosen = _host.ChooseDatabase(OwnerWindow, otherTeam);
+            string chosen = _host.ChooseDatabase(OwnerWindow, startFrom);
             if (chosen != null)
                 target.Text = chosen;
         }
